@@ -58,7 +58,7 @@ public static class AtomicExecutableUpdater
             }
             // The health path is only passed to the callback and deleted afterwards; its use is up
             // to the caller.
-            var health = Path.Combine(Path.GetTempPath(), $"VelroraPZLauncher-health-{Guid.NewGuid():N}");
+            var health = Path.Combine(Path.GetTempPath(), $"MelnoTor-health-{Guid.NewGuid():N}");
             try
             {
                 if (!await startAndConfirmHealth(target, health, cancellationToken))
