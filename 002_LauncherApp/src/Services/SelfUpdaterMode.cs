@@ -198,10 +198,11 @@ internal static class SelfUpdaterMode
     {
         // Fixed log in the temp folder, appended to on each failure; exception text is redacted
         // before writing.
-        string path = Path.Combine(Path.GetTempPath(), "MelnoTor-updater-error.log");
         string line = $"{DateTimeOffset.Now:u} {context}: {AppLog.Redact(exception.ToString())}{Environment.NewLine}";
-        return File.AppendAllTextAsync(path, line);
+        return File.AppendAllTextAsync(ErrorLogPath, line);
     }
+
+    internal static string ErrorLogPath => Path.Combine(Path.GetTempPath(), "MelnoTor-updater-error.log");
 
     private static void ScheduleTemporarySelfCleanup()
     {
