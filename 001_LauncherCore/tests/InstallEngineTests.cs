@@ -16,6 +16,17 @@ public sealed class InstallEngineTests
     private static InstallEngine Engine(TestRepository repository, Func<bool>? isGameRunning = null) =>
         new(repository.Paths, new LauncherSettings(), repository.Transport, isGameRunning ?? (() => false));
 
+    /// <summary>Publishes 1.0, 2.0 and 3.0, each patching the one before, and installs 1.0.</summary>
+    private static async Task<(InstallEngine, PackManifest, PackManifest, PackManifest)> ReleasesWithFirstInstalledAsync(TestRepository repository)
+    {
+        var v1 = await repository.PublishAsync("1.0", V1);
+        var v2 = await repository.PublishAsync("2.0", V2, v1);
+        var v3 = await repository.PublishAsync("3.0", V3, v2);
+        var engine = Engine(repository);
+        await engine.InstallBootstrapAsync(v1);
+        return (engine, v1, v2, v3);
+    }
+
     [Fact]
     public async Task FirstInstallLeavesExactlyTheManifestFilesAndRecordsTheState()
     {
@@ -37,11 +48,7 @@ public sealed class InstallEngineTests
     public async Task PatchChainOfTwoStepsChangesAddsAndRemovesFiles()
     {
         using var repository = new TestRepository();
-        var v1 = await repository.PublishAsync("1.0", V1);
-        var v2 = await repository.PublishAsync("2.0", V2, v1);
-        var v3 = await repository.PublishAsync("3.0", V3, v2);
-        var engine = Engine(repository);
-        await engine.InstallBootstrapAsync(v1);
+        var (engine, v1, v2, v3) = await ReleasesWithFirstInstalledAsync(repository);
 
         await engine.ApplyPatchChainAsync(v1, [v2, v3]);
 
@@ -117,11 +124,7 @@ public sealed class InstallEngineTests
     public async Task PatchChainWithAGapIsRefused()
     {
         using var repository = new TestRepository();
-        var v1 = await repository.PublishAsync("1.0", V1);
-        var v2 = await repository.PublishAsync("2.0", V2, v1);
-        var v3 = await repository.PublishAsync("3.0", V3, v2);
-        var engine = Engine(repository);
-        await engine.InstallBootstrapAsync(v1);
+        var (engine, v1, _, v3) = await ReleasesWithFirstInstalledAsync(repository);
 
         await Assert.ThrowsAsync<InvalidDataException>(() => engine.ApplyPatchChainAsync(v1, [v3]));
         Assert.Equal(V1, repository.ReadMods());
