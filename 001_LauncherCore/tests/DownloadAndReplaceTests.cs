@@ -1,4 +1,5 @@
 using System.Text;
+using Launcher.Core.Contracts;
 using Launcher.Core.IO;
 using Launcher.Core.Transport;
 using Launcher.Core.Updating;
@@ -22,6 +23,13 @@ public sealed class DownloadAndReplaceTests
 
         var completed = await VerifiedDownload.GetAsync(repository.Transport, file.Path, downloads, file.Size, file.Sha256);
         Assert.Equal(bytes, File.ReadAllBytes(completed));
+
+        // Cancelled while the finished partial is hashed: the partial stays for the next attempt.
+        File.WriteAllBytes(partial, bytes[..100_000]);
+        using var cancellation = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => VerifiedDownload.GetAsync(repository.Transport,
+            file.Path, downloads, file.Size, file.Sha256, null, new CancelOnReport(cancellation), cancellation.Token));
+        Assert.Equal(file.Size, new FileInfo(partial).Length);
 
         File.WriteAllBytes(partial, bytes[..100_000]);
         await Assert.ThrowsAsync<InvalidDataException>(() =>
@@ -51,5 +59,10 @@ public sealed class DownloadAndReplaceTests
             candidate, target, size, sha256, (_, _, _) => Task.FromResult(false), path => restarted = path));
         Assert.Equal("old build", File.ReadAllText(target));
         Assert.Equal(target, restarted);
+    }
+
+    private sealed class CancelOnReport(CancellationTokenSource source) : IProgress<OperationProgress>
+    {
+        public void Report(OperationProgress value) => source.Cancel();
     }
 }

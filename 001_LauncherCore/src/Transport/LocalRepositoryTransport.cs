@@ -54,13 +54,22 @@ public sealed class LocalRepositoryTransport : IRepositoryWriter, IRepositoryRea
         // and the target only appears once the copy is complete.
         var temporary = $"{target}.upload-{Guid.NewGuid():N}";
         await using var input = File.OpenRead(localPath);
-        await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+        try
         {
-            await CopyAsync(input, output, remotePath, 0, input.Length, progress, cancellationToken);
+            await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            {
+                await CopyAsync(input, output, remotePath, 0, input.Length, progress, cancellationToken);
+            }
+            // The output stream is closed by the block above before the move, so the file is fully
+            // written when it gets its final name.
+            File.Move(temporary, target, overwrite: false);
         }
-        // The output stream is closed by the block above before the move, so the file is fully
-        // written when it gets its final name.
-        File.Move(temporary, target, overwrite: false);
+        catch
+        {
+            // A failed or cancelled upload leaves no temporary file behind in the repository.
+            File.Delete(temporary);
+            throw;
+        }
     }
 
     public Task<IReadOnlyList<string>> ListAsync(string remoteDirectory, CancellationToken cancellationToken = default)

@@ -56,10 +56,10 @@ public static class VerifiedDownload
             await Hashing.VerifyFileAsync(partial, expectedSize, expectedSha256,
                 $"SHA-256 wird geprüft: {Path.GetFileName(remotePath)}", operationProgress, cancellationToken);
         }
-        catch
+        catch (Exception error) when (error is not OperationCanceledException)
         {
             // A partial that fails verification is discarded with its segments, so the next
-            // attempt starts from zero instead of resuming corrupt bytes.
+            // attempt starts from zero instead of resuming corrupt bytes; a cancelled check keeps it.
             if (File.Exists(partial)) File.Delete(partial);
             SegmentedDownload.DeleteResumeState(partial);
             throw;
