@@ -13,12 +13,12 @@ public sealed class InstallEngine
     private readonly LauncherPaths paths;
     private readonly LauncherSettings settings;
     private readonly IRepositoryReader repository;
-    private readonly Func<bool> isGameRunning;
+    private readonly Func<bool>? isGameRunning;
     private const string RollbackMetadataFileName = "rollback.json";
 
     public InstallEngine(LauncherPaths paths, LauncherSettings settings, IRepositoryReader repository, Func<bool>? isGameRunning = null)
     {
-        this.paths = paths; this.settings = settings; this.repository = repository; this.isGameRunning = isGameRunning!;
+        this.paths = paths; this.settings = settings; this.repository = repository; this.isGameRunning = isGameRunning;
     }
 
     public async Task RecoverIfNeededAsync(CancellationToken cancellationToken = default)
