@@ -294,7 +294,7 @@ public sealed class InstallEngine
 
             // Reparaturen dürfen ausschließlich exakte, bereits veröffentlichte Manifestobjekte verwenden.
             var entry = manifest.Files.Single(file => string.Equals(file.RelativePath, difference.RelativePath, StringComparison.OrdinalIgnoreCase));
-            var archive = await VerifiedDownload.GetAsync(repository, entry.ObjectPath, paths.Downloads, entry.Size, entry.Sha256, progress, operationProgress, cancellationToken);
+            var downloaded = await VerifiedDownload.GetAsync(repository, entry.ObjectPath, paths.Downloads, entry.Size, entry.Sha256, progress, operationProgress, cancellationToken);
             try
             {
                 EnsureGameNotRunning();
@@ -302,10 +302,10 @@ public sealed class InstallEngine
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                 // The downloaded object has already been checked by size and hash, so it is moved
                 // straight over the damaged file. Repair writes no journal and no backup.
-                File.Move(archive, destination, true);
+                File.Move(downloaded, destination, true);
                 operationProgress?.Report(new OperationProgress("Reparierte Dateien werden übernommen", ++completed, verification.Differences.Count, OperationProgressUnit.Files));
             }
-            finally { if (File.Exists(archive)) File.Delete(archive); }
+            finally { if (File.Exists(downloaded)) File.Delete(downloaded); }
         }
         operationProgress?.Report(new OperationProgress("Installation wird abgeschlossen", 0, 1, OperationProgressUnit.Steps));
         await SaveStateAsync(manifest, cancellationToken);
