@@ -158,7 +158,7 @@ public sealed class SelfUpdateService : ISelfUpdateService
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
-            start.ArgumentList.Add("--apply-self-update");
+            start.ArgumentList.Add(SelfUpdaterMode.Switch);
             Add(start, "--wait-pid", Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
             Add(start, "--document", documentPath);
             Add(start, "--document-signature", documentSignaturePath);
