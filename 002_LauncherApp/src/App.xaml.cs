@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows;
+using Launcher.App.Services;
 using Launcher.Core.Contracts;
 
 namespace Launcher.App
@@ -14,10 +15,10 @@ namespace Launcher.App
         {
             EnsureWindowsBaseEnvironment();
             base.OnStartup(e);
-            if (Launcher.App.Services.SelfUpdaterMode.IsRequested(e.Args))
+            if (SelfUpdaterMode.IsRequested(e.Args))
             {
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
-                Shutdown(await Launcher.App.Services.SelfUpdaterMode.RunAsync(e.Args));
+                Shutdown(await SelfUpdaterMode.RunAsync(e.Args));
                 return;
             }
             try

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Launcher.Core.IO;
 
 namespace Launcher.Core.Transport;
@@ -101,8 +102,8 @@ internal static class SegmentedDownload
                 .ToArray();
             if (incompleteRanges.Length == 0) break;
 
-            var failures = new System.Collections.Concurrent.ConcurrentQueue<Exception>();
-            var missingObjects = new System.Collections.Concurrent.ConcurrentQueue<RepositoryObjectMissingException>();
+            var failures = new ConcurrentQueue<Exception>();
+            var missingObjects = new ConcurrentQueue<RepositoryObjectMissingException>();
             await Parallel.ForEachAsync(incompleteRanges, new ParallelOptions
             {
                 CancellationToken = cancellationToken,
